@@ -83,7 +83,7 @@ namespace GalnoTra
         {
             AppendToLog("New import file created - " + e.FullPath.ToString());
 
-            Assembly hps_dll = Assembly.LoadFile(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\HPS.dll");
+            Assembly hps_dll = Assembly.LoadFile(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "HPS.dll"));
             Type type = hps_dll.GetType("HPS.HPS");
             object hps = Activator.CreateInstance(type);
             MethodInfo method = type.GetMethod("ImportFile");
@@ -131,7 +131,7 @@ namespace GalnoTra
         {
             AppendToLog("New import message recived - " + message);
 
-            Assembly hps_dll = Assembly.LoadFile(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\HPS.dll");
+            Assembly hps_dll = Assembly.LoadFile(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "HPS.dll"));
             Type type = hps_dll.GetType("HPS.HPS");
             object hps = Activator.CreateInstance(type);
             MethodInfo method = type.GetMethod("ImportSocketData");
@@ -185,7 +185,7 @@ namespace GalnoTra
             actualData.Add("ip", client_ip);
             actualData.Add("data", message);
 
-            Assembly hps_dll = Assembly.LoadFile(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\HPS.dll");
+            Assembly hps_dll = Assembly.LoadFile(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "HPS.dll"));
             Type type = hps_dll.GetType("HPS.HPS");
             object hps = Activator.CreateInstance(type);
             MethodInfo method = type.GetMethod("ScannerSocketData");
