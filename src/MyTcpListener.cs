@@ -12,6 +12,7 @@ namespace GalnoTra
 {
     class MyTcpListener
     {
+        private static FileSystemWatcher watcher;
 
         public static void Main()
         {
@@ -67,7 +68,7 @@ namespace GalnoTra
 
         private static void ImportFileWatcher()
         {
-            FileSystemWatcher watcher = new FileSystemWatcher()
+            watcher = new FileSystemWatcher()
             {
                 Path = "C:\\HPS\\media\\sync",
                 Filter = "*.*"

@@ -21,7 +21,7 @@ namespace GalnoTra.Tests
             public readonly Process Process;
             private readonly StringBuilder output = new StringBuilder();
 
-            public Service()
+            public Service(String gcGen0Size = null)
             {
                 Directory.CreateDirectory(Path.Combine(Folder, "C:\\HPS\\media\\sync"));
                 var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "GalnoTra.dll") + "\"")
@@ -30,6 +30,8 @@ namespace GalnoTra.Tests
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
                 };
+                if (gcGen0Size != null)
+                    start.Environment["DOTNET_GCgen0size"] = gcGen0Size;
                 Process = Process.Start(start);
                 Process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
                 Process.BeginOutputReadLine();
@@ -93,11 +95,15 @@ namespace GalnoTra.Tests
         }
 
         [Fact]
-        public void ImportFolderHandsTheFileToHps()
+        public void ImportFolderHandsTheFileToHpsAfterGarbageCollections()
         {
-            using (var service = new Service())
+            using (var service = new Service("0x10000"))
             {
                 service.WaitFor(Started);
+                for (int i = 0; i < 100; i++)
+                    Send(8001, "message " + i);
+                service.WaitFor("HPS.ImportSocketData(message 99)");
+
                 var file = Path.Combine(service.Folder, "import.txt");
                 File.WriteAllText(file, "file text");
                 File.Move(file, Path.Combine(service.Folder, "C:\\HPS\\media\\sync", "import.txt"));
