@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Newtonsoft.Json;
 
@@ -32,6 +33,7 @@ namespace GalnoTra
             Console.Read();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void AppendToLog(String log)
         {
             String path = "C:\\HPS\\config\\HPS\\log.txt";

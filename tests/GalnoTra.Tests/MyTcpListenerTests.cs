@@ -73,6 +73,16 @@ namespace GalnoTra.Tests
         }
 
         [Fact]
+        public void StartLogsAllThreeWatchersToTheLogFile()
+        {
+            using (var service = new Service())
+            {
+                var log = Path.Combine(service.Folder, "C:\\HPS\\config\\HPS\\log.txt");
+                Until(() => File.Exists(log) ? File.ReadAllText(log) : "", Started);
+            }
+        }
+
+        [Fact]
         public void ImportSocketHandsTheDataToHps()
         {
             using (var service = new Service())
