@@ -90,7 +90,14 @@ namespace GalnoTra
             Type type = hps_dll.GetType("HPS.HPS");
             object hps = Activator.CreateInstance(type);
             MethodInfo method = type.GetMethod("ImportFile");
-            method.Invoke(hps, new object[] { e.FullPath.ToString() });
+            try
+            {
+                method.Invoke(hps, new object[] { e.FullPath.ToString() });
+            }
+            catch (TargetInvocationException ex)
+            {
+                AppendToLog("Import file watcher exception: " + ex.ToString());
+            }
         }
 
         private static void ImportSocketWatcher()
@@ -110,14 +117,21 @@ namespace GalnoTra
                     NetworkStream stream = server.AcceptTcpClient().GetStream();
 
                     int i;
-                    while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
+                    try
                     {
-                        actualData += Encoding.ASCII.GetString(bytes, 0, i);
-                        byte[] data = System.Text.Encoding.ASCII.GetBytes("Data received");
-                        stream.Write(data, 0, data.Length);
-                    }
+                        while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
+                        {
+                            actualData += Encoding.ASCII.GetString(bytes, 0, i);
+                            byte[] data = System.Text.Encoding.ASCII.GetBytes("Data received");
+                            stream.Write(data, 0, data.Length);
+                        }
 
-                    OnImportDataRecived(actualData);
+                        OnImportDataRecived(actualData);
+                    }
+                    catch (Exception e) when (e is IOException || e is TargetInvocationException)
+                    {
+                        AppendToLog("Import socket watcher exception: " + e.ToString());
+                    }
                 }
             }
             catch (SocketException e)
@@ -161,14 +175,21 @@ namespace GalnoTra
                     NetworkStream stream = client.GetStream();
 
                     int i;
-                    while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
+                    try
                     {
-                        actualData += Encoding.ASCII.GetString(bytes, 0, i);
-                        byte[] data = System.Text.Encoding.ASCII.GetBytes("Data received");
-                        stream.Write(data, 0, data.Length);
-                    }
+                        while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
+                        {
+                            actualData += Encoding.ASCII.GetString(bytes, 0, i);
+                            byte[] data = System.Text.Encoding.ASCII.GetBytes("Data received");
+                            stream.Write(data, 0, data.Length);
+                        }
 
-                    OnScannerDataRecived(client_ip, actualData);
+                        OnScannerDataRecived(client_ip, actualData);
+                    }
+                    catch (Exception e) when (e is IOException || e is TargetInvocationException)
+                    {
+                        AppendToLog("Scanner socket watcher exception: " + e.ToString());
+                    }
                 }
             }
             catch (SocketException e)

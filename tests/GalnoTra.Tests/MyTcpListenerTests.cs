@@ -72,6 +72,16 @@ namespace GalnoTra.Tests
             }
         }
 
+        // A client that sends and then resets its connection.
+        private static void Abort(int port, String text)
+        {
+            using (var client = new TcpClient("127.0.0.1", port))
+            {
+                client.GetStream().Write(Encoding.ASCII.GetBytes(text));
+                client.Client.LingerState = new LingerOption(true, 0);
+            }
+        }
+
         [Fact]
         public void StartLogsAllThreeWatchersToTheLogFile()
         {
@@ -88,6 +98,8 @@ namespace GalnoTra.Tests
             using (var service = new Service())
             {
                 service.WaitFor(Started);
+                Abort(8001, "reset import");
+                service.WaitFor("Import socket watcher exception");
                 Assert.Equal("Data received", Send(8001, "hello import"));
                 service.WaitFor("New import message recived - hello import", "HPS.ImportSocketData(hello import)");
             }
@@ -99,6 +111,8 @@ namespace GalnoTra.Tests
             using (var service = new Service())
             {
                 service.WaitFor(Started);
+                Abort(9001, "reset scanner");
+                service.WaitFor("Scanner socket watcher exception");
                 Assert.Equal("Data received", Send(9001, "hello scanner"));
                 service.WaitFor("HPS.ScannerSocketData({\"ip\":\"127.0.0.1\",\"data\":\"hello scanner\"})");
             }
@@ -114,6 +128,8 @@ namespace GalnoTra.Tests
                     Send(8001, "message " + i);
                 service.WaitFor("HPS.ImportSocketData(message 99)");
 
+                Directory.CreateDirectory(Path.Combine(service.Folder, "C:\\HPS\\media\\sync", "folder"));
+                service.WaitFor("Import file watcher exception");
                 var file = Path.Combine(service.Folder, "import.txt");
                 File.WriteAllText(file, "file text");
                 File.Move(file, Path.Combine(service.Folder, "C:\\HPS\\media\\sync", "import.txt"));
