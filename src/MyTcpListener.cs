@@ -84,7 +84,7 @@ namespace GalnoTra
 
         private static void OnImportFileCreated(object source, FileSystemEventArgs e)
         {
-            AppendToLog("New import file created - " + e.FullPath.ToString());
+            AppendToLog("New import file created - " + e.FullPath);
 
             Assembly hps_dll = Assembly.LoadFile(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "HPS.dll"));
             Type type = hps_dll.GetType("HPS.HPS");
@@ -92,7 +92,7 @@ namespace GalnoTra
             MethodInfo method = type.GetMethod("ImportFile");
             try
             {
-                method.Invoke(hps, new object[] { e.FullPath.ToString() });
+                method.Invoke(hps, new object[] { e.FullPath });
             }
             catch (TargetInvocationException ex)
             {
